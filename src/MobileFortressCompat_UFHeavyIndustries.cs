@@ -522,22 +522,9 @@ namespace MobileFortressCompat_UFHeavyIndustries
                 return false;
             }
 
-            // A thing target must still be spawned on the vehicle's map, while a cell target only
-            // needs to lie inside the map.
-            if (target.HasThing)
+            if (!IsTargetOnMap(target, map))
             {
-                Thing targetThing = target.Thing;
-                if (targetThing == null || targetThing.Destroyed || !targetThing.Spawned || targetThing.Map != map)
-                {
-                    return false;
-                }
-            }
-            else
-            {
-                if (!target.Cell.IsValid || !target.Cell.InBounds(map))
-                {
-                    return false;
-                }
+                return false;
             }
 
             IntVec3 originCell = storedTurret.GetWorldMountCell(vehicle);
@@ -564,6 +551,55 @@ namespace MobileFortressCompat_UFHeavyIndustries
             {
                 return false;
             }
+
+            LaunchProjectile(projectile, storedTurret, fortress, shotDrawPos, target);
+
+            SoundDef castSound = effectiveVerb.soundCast;
+            if (castSound != null)
+            {
+                castSound.PlayOneShot(new TargetInfo(originCell, map, false));
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// A thing target must still be spawned on the vehicle's map, while a cell target only
+        /// needs to lie inside the map.
+        /// </summary>
+        internal static bool IsTargetOnMap(LocalTargetInfo target, Map map)
+        {
+            if (target.HasThing)
+            {
+                Thing targetThing = target.Thing;
+                if (targetThing == null || targetThing.Destroyed || !targetThing.Spawned || targetThing.Map != map)
+                {
+                    return false;
+                }
+            }
+            else
+            {
+                if (!target.Cell.IsValid || !target.Cell.InBounds(map))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Registers the projectile with Longinus where the fortress has that control, then
+        /// launches it from the vehicle with the stored gun as its equipment.
+        /// </summary>
+        internal static void LaunchProjectile(
+            Projectile projectile,
+            StoredTurret storedTurret,
+            CompMobileFortressVehicle fortress,
+            Vector3 shotDrawPos,
+            LocalTargetInfo target)
+        {
+            Vehicles.VehiclePawn vehicle = fortress.Vehicle;
 
             // An exception while checking the Longinus control counts as not having it, so the
             // shot still fires, just without registration.
@@ -600,14 +636,6 @@ namespace MobileFortressCompat_UFHeavyIndustries
                 false,
                 storedTurret.gunThing,
                 storedTurret.gunDef);
-
-            SoundDef castSound = effectiveVerb.soundCast;
-            if (castSound != null)
-            {
-                castSound.PlayOneShot(new TargetInfo(originCell, map, false));
-            }
-
-            return true;
         }
 
         /// <summary>
