@@ -146,7 +146,6 @@ namespace Verse
 
     public enum AltitudeLayer
     {
-        Terrain,
         MoteOverhead = 31
     }
 
@@ -270,7 +269,6 @@ namespace Verse
     [Flags]
     public enum ProjectileHitFlags
     {
-        None = 0,
         IntendedTarget = 1,
         NonTargetPawns = 2,
         NonTargetWorld = 4
